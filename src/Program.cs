@@ -31,7 +31,6 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -116,7 +115,6 @@ internal static class Program
         using var dialog = new FolderBrowserDialog
         {
             Description = "Куда установить LandeTra? Можно оставить как есть и нажать «OK».",
-            UseDescriptionForTitle = true,
             SelectedPath = DefaultRoot,
             ShowNewFolderButton = true,
         };
@@ -178,8 +176,7 @@ internal static class Program
             CreateNoWindow = true,
             Environment = { ["BRIMELIA"] = "1" },
         };
-        launch.ArgumentList.Add("-jar");
-        launch.ArgumentList.Add(JarPath);
+        launch.Arguments = $"-jar \"{JarPath}\"";
         // The window closes only after Process.Start returns. If starting throws, the exception
         // escapes the fire-and-forget task and the window stays open.
         Process.Start(launch);
@@ -434,7 +431,7 @@ internal static class Program
             // stderr is read to the end before stdout. Both pipes are small for -version, and java
             // prints its version to stderr.
             string output = process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd();
-            process.WaitForExit(TimeSpan.FromSeconds(5));
+            process.WaitForExit(5000);
 
             // The leading number of the version string; old-style "1.8"
             // yields 1, which is below the minimum anyway.
@@ -524,16 +521,16 @@ internal static class Program
 
         long total = response.Content.Headers.ContentLength ?? -1;
         using var sha256 = System.Security.Cryptography.SHA256.Create();
-        await using (var fileStream = File.Create(dest))
-        await using (var httpStream = await response.Content.ReadAsStreamAsync())
+        using (var fileStream = File.Create(dest))
+        using (var httpStream = await response.Content.ReadAsStreamAsync())
         {
             var buffer = new byte[81920];
             long received = 0;
             var lastReport = DateTime.UtcNow;
             int read;
-            while ((read = await httpStream.ReadAsync(buffer)) > 0)
+            while ((read = await httpStream.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
-                await fileStream.WriteAsync(buffer.AsMemory(0, read));
+                await fileStream.WriteAsync(buffer, 0, read);
                 sha256.TransformBlock(buffer, 0, read, null, 0);
                 received += read;
 
@@ -551,7 +548,7 @@ internal static class Program
         // empty block before Hash can be read; reading Hash earlier throws.
         sha256.TransformFinalBlock([], 0, 0);
 
-        string actual = Convert.ToHexString(sha256.Hash!).ToLowerInvariant();
+        string actual = BitConverter.ToString(sha256.Hash!).Replace("-", "").ToLowerInvariant();
         // On a mismatch the downloaded file is deleted before throwing, so a failed check never
         // leaves a partial or foreign file at dest.
         if (!actual.Equals(expectedSha256, StringComparison.OrdinalIgnoreCase))
@@ -691,7 +688,7 @@ internal sealed class StatusWindow : Form
             _bar.Maximum = 1000;
             // Progress is scaled to 0..1000 for finer steps. For example, 5 MB of 20 MB gives 250,
             // and the clamp keeps overshoot from throwing.
-            _bar.Value = Math.Clamp((int)(current * 1000 / total), 0, 1000);
+            _bar.Value = Math.Max(0, Math.Min(1000, (int)(current * 1000 / total)));
             _detail.Text = $"{current / 1024.0 / 1024.0:F1} МБ / {total / 1024.0 / 1024.0:F1} МБ";
         });
     }
