@@ -703,6 +703,7 @@ internal sealed class StatusWindow : Form
         _detail.Size = new Size(380, 60);
         _closeButton.Location = new Point(300, 116);
         _closeButton.Visible = true;
+        _closeButton.BringToFront();
         ClientSize = new Size(420, 180);
         // TopMost is turned off on error so the window doesn't cover other windows while the user
         // reads the message.
