@@ -10,9 +10,9 @@ internal static class Program
     private const int RequiredJavaMajor = 21;
 
     // Download relays, preferred in this order: Japan, then Finland, else Germany.
-    private const string Japan = "https://jp.relay-mirror.example";
-    private const string Finland = "https://launcher.relay-mirror.example";
-    private const string Germany = "https://prx.relay-mirror.example";
+    private static readonly string Japan = Environment.GetEnvironmentVariable("LANDETRA_JAPAN") ?? "https://jp.relay-mirror.example";
+    private static readonly string Finland = Environment.GetEnvironmentVariable("LANDETRA_FINLAND") ?? "https://launcher.relay-mirror.example";
+    private static readonly string Germany = Environment.GetEnvironmentVariable("LANDETRA_GERMANY") ?? "https://prx.relay-mirror.example";
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan GoodSpeedThreshold = TimeSpan.FromMilliseconds(2000);
 
