@@ -91,7 +91,7 @@ internal static class Program
             installRoot = DefaultRoot;
         }
 
-      SetDerivedPaths(installRoot);
+        SetDerivedPaths(installRoot);
     }
 
     private static void SetDerivedPaths(string root)
@@ -175,8 +175,8 @@ internal static class Program
             UseShellExecute = false,
             CreateNoWindow = true,
             Environment = { ["BRIMELIA"] = "1" },
+            Arguments = $"-jar \"{JarPath}\"",
         };
-        launch.Arguments = $"-jar \"{JarPath}\"";
         // The window closes only after Process.Start returns. If starting throws, the exception
         // escapes the fire-and-forget task and the window stays open.
         Process.Start(launch);
@@ -363,10 +363,8 @@ internal static class Program
             using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token);
             sw.Stop();
             // Any status below 500 counts as reachable, so a 404 or 416 still yields a timing;
-            // only 5xx is treated as a failed relay. The success check is implied by the under-500
-            // test.
-            bool far = resp.IsSuccessStatusCode || (int)resp.StatusCode < 500;
-            return far ? sw.ElapsedMilliseconds : -1;
+            // only 5xx is treated as a failed relay.
+            return (int)resp.StatusCode < 500 ? sw.ElapsedMilliseconds : -1;
         }
         catch { return -1; }
     }
@@ -509,8 +507,7 @@ internal static class Program
     // path (/downloads/... or /jre/...) is the same either way.
     private static string RehostUrl(string url, string host)
     {
-        var u = new Uri(url);
-        return $"{host}{u.PathAndQuery}";
+        return $"{host}{new Uri(url).PathAndQuery}";
     }
 
     private static async Task DownloadAndVerifyAsync(
